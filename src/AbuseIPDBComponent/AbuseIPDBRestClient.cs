@@ -87,6 +87,15 @@ namespace AbuseIPDBComponent
             }
         }
 
+        /// <summary>
+        /// The environment variable ABUSEIPDB_API_URL, read on every request, replaces the API's
+        /// base address when it is set.
+        /// </summary>
+        static string ApiUrl(string endpoint)
+        {
+            return $"{Environment.GetEnvironmentVariable("ABUSEIPDB_API_URL") ?? "https://api.abuseipdb.com/api/v2"}/{endpoint}";
+        }
+
         static string ConvertStringArrayToStringJoin(string[] array)
         {
             return string.Join(",", array);
@@ -136,7 +145,7 @@ namespace AbuseIPDBComponent
                 {
                     // This sets the protocols for the whole process, not just this request.
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    var client = new RestClient(@"https://api.abuseipdb.com/api/v2/report");
+                    var client = new RestClient(ApiUrl("report"));
                     var request = new RestRequest(Method.POST)
                     {
                         Timeout = _requestTimeout,
@@ -225,7 +234,7 @@ namespace AbuseIPDBComponent
                     else
                     {
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                        var client = new RestClient(@"https://api.abuseipdb.com/api/v2/check");
+                        var client = new RestClient(ApiUrl("check"));
                         var request = new RestRequest(Method.GET)
                         {
                             Timeout = _requestTimeout,
