@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using AbuseIPDBApi;
 using Xunit;
 
@@ -150,6 +151,18 @@ namespace AbuseIPDBComponent.Tests
             Assert.Equal("Too Many Categories", Failure(() => _client.ReportEndpoint("203.0.113.20", thirty, "comment")));
             Assert.Equal("422 - Unprocessable Entity", Failure(() => _client.ReportEndpoint("203.0.113.20", "99", "comment")));
             Assert.Empty(_api.Reports);
+        }
+
+        [Fact]
+        public void DependenciesLoadFromTheEmbeddedResources()
+        {
+            Reported("203.0.113.10", 1);
+            Assert.Equal(25, _client.GetConfidenceScore("203.0.113.10"));
+            foreach (string name in new[] { "RestSharp", "Newtonsoft.Json", "IPAddressRange" })
+            {
+                Assembly dependency = AppDomain.CurrentDomain.GetAssemblies().Single(assembly => assembly.GetName().Name == name);
+                Assert.Equal(string.Empty, dependency.Location);
+            }
         }
     }
 }
