@@ -253,23 +253,15 @@ namespace AbuseIPDBComponent
                                 dynamic jsonResponse;
                                 jsonResponse = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
                                 abuseConfidenceScore = Convert.ToInt32(jsonResponse.data.abuseConfidenceScore);
+                                CachePut(ipAddress, abuseConfidenceScore, 30);
                             }
                             catch (JsonException ep)
                             {
                                 throw new Exception(ep.Message);
                             }
-                            finally
-                            {
-                                // This runs even when parsing throws, so a reply that can't be
-                                // read is cached as 0 for 30 seconds.
-                                CachePut(ipAddress, abuseConfidenceScore, 30);
-                            }
                         }
                         else
                         {
-                            // A failed request is also cached as 0, so repeat calls for that
-                            // address within 30 seconds return 0 instead of throwing.
-                            CachePut(ipAddress, abuseConfidenceScore, 30);
                             if (response.ResponseStatus == ResponseStatus.TimedOut)
                             {
                                 throw new Exception(string.Format("Request {0}", ResponseStatus.TimedOut));

@@ -84,12 +84,14 @@ namespace AbuseIPDBComponent.Tests
         }
 
         [Fact]
-        public void FailedCheckThrowsAndCachesZero()
+        public void FailedCheckThrowsAndIsNotCached()
         {
             Reported("203.0.113.2", 2);
             _client.SetApiKey("wrong-key");
             Assert.Equal("401 - Unauthorized", Failure(() => _client.GetConfidenceScore("203.0.113.2")));
-            Assert.Equal(0, _client.GetConfidenceScore("203.0.113.2"));
+            Assert.Equal("401 - Unauthorized", Failure(() => _client.GetConfidenceScore("203.0.113.2")));
+            _client.SetApiKey("test-key");
+            Assert.Equal(50, _client.GetConfidenceScore("203.0.113.2"));
         }
 
         [Fact]
