@@ -31,7 +31,7 @@ namespace AbuseIPDBComponent
         private static int _maxScore = 50;
         private static int _maxDays = 30;
         private static int _requestTimeout = 100000;
-        private static readonly string _assemblyName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+        private static readonly string _assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
 
         public AbuseIPDBRestClient()
         { }
@@ -110,11 +110,10 @@ namespace AbuseIPDBComponent
             }
 
             // Split and trim categories, filter null and empty categories
-            string[] strCategories = categories.Split(',').Select(tag => tag.Trim().ToString()).Where(tag => !string.IsNullOrEmpty(tag)).Select(tag => tag).ToArray();
+            string[] strCategories = categories.Split(',').Select(tag => tag.Trim()).Where(tag => !string.IsNullOrEmpty(tag)).ToArray();
 
             // Validate that all categories are integers
-            int testVal = 0;
-            if (!strCategories.All(x => Int32.TryParse(x.ToString(), out testVal)))
+            if (!strCategories.All(x => Int32.TryParse(x, out _)))
             {
                 throw new Exception("Only Numerical Categories Accepted");
             }
@@ -162,8 +161,7 @@ namespace AbuseIPDBComponent
                     {
                         try
                         {
-                            dynamic jsonResponse;
-                            jsonResponse = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
+                            dynamic jsonResponse = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
                             returnstatus = (Convert.ToInt32(jsonResponse.data.abuseConfidenceScore) >= 0);
                         }
                         catch (JsonException ep)
@@ -229,7 +227,7 @@ namespace AbuseIPDBComponent
                     int? cachedScore = CacheGet(ipAddress);
                     if (cachedScore.HasValue)
                     {
-                        abuseConfidenceScore = Convert.ToInt32(cachedScore.Value);
+                        abuseConfidenceScore = cachedScore.Value;
                     }
                     else
                     {
@@ -250,8 +248,7 @@ namespace AbuseIPDBComponent
                         {
                             try
                             {
-                                dynamic jsonResponse;
-                                jsonResponse = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
+                                dynamic jsonResponse = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
                                 abuseConfidenceScore = Convert.ToInt32(jsonResponse.data.abuseConfidenceScore);
                                 CachePut(ipAddress, abuseConfidenceScore, 30);
                             }
